@@ -48,6 +48,7 @@ public class GameNetworkManager : MonoBehaviour
             return;
         }
 
+        NetworkManager.Singleton.OnClientConnectedCallback += SpawnPlayerRpc;
         NetworkManager.Singleton.StartHost();
         CurrentLobby = await SteamMatchmaking.CreateLobbyAsync(maxMembers);
         buttonCanvas.alpha = 0;
@@ -79,11 +80,14 @@ public class GameNetworkManager : MonoBehaviour
             Debug.Log("Disconnect Called", this);
 
         CurrentLobby?.Leave();
+        foreach (PlayerNetworkData _data in playerData)
+            Destroy(_data.playerCard);
         playerData.Clear();
         buttonCanvas.alpha = 1;
 
         if (!NetworkManager.Singleton)
             return;
+        NetworkManager.Singleton.OnClientConnectedCallback -= SpawnPlayerRpc;
         NetworkManager.Singleton.Shutdown(true);
     }
 
@@ -130,6 +134,7 @@ public class GameNetworkManager : MonoBehaviour
         NetworkManager.Singleton.OnServerStarted -= OnServerStarted;
         NetworkManager.Singleton.OnClientConnectedCallback -= OnClientConnected;
         NetworkManager.Singleton.OnClientDisconnectCallback -= OnClientDisconnected;
+        NetworkManager.Singleton.OnClientConnectedCallback -= SpawnPlayerRpc;
     }
 
     private void OnApplicationQuit()
@@ -292,12 +297,8 @@ public class GameNetworkManager : MonoBehaviour
             steamId = _steamId,
         };
 
+        _data.clientId = ulong.Parse(clientId);
         _data.RetrieveAvatar();
-        _data.playerCard = Instantiate(memberItem, memberItemSpawnLocation);
-        _data.playerCardText = _data.playerCard.transform.GetComponentInChildren<TMP_Text>();
-        _data.playerCardAvatar = _data.playerCard.transform.GetComponentInChildren<RawImage>();
-        _data.playerCardText.text = _data.steamName;
-        _data.playerCardAvatar.texture = _data.steamAvatar;
 
         int _playerCount = 0;
         foreach (var item in playerData)
@@ -316,7 +317,11 @@ public class GameNetworkManager : MonoBehaviour
         }
 
         _data.player = _playerCount;
-        _data.clientId = ulong.Parse(clientId);
+        _data.playerCard = Instantiate(memberItem, memberItemSpawnLocation);
+        _data.playerCardText = _data.playerCard.transform.GetComponentInChildren<TMP_Text>();
+        _data.playerCardAvatar = _data.playerCard.transform.GetComponentInChildren<RawImage>();
+        _data.playerCardText.text = _data.steamName;
+        _data.playerCardAvatar.texture = _data.steamAvatar;
         playerData.Add(_data);
         return _data;
     }

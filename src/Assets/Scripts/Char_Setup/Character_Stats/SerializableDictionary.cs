@@ -1,0 +1,33 @@
+using System.Collections.Generic;
+using UnityEngine;
+
+// a Dictionary that Unity can keep in an asset, as a list of keys and a list of values
+[System.Serializable]
+public class SerializableDictionary<TKey, TValue> : Dictionary<TKey, TValue>, ISerializationCallbackReceiver
+{
+	[SerializeField]
+	private List<TKey> keys = new List<TKey>();
+
+	[SerializeField]
+	private List<TValue> values = new List<TValue>();
+
+	public void OnBeforeSerialize()
+	{
+		keys.Clear();
+		values.Clear();
+		foreach (KeyValuePair<TKey, TValue> pair in this)
+		{
+			keys.Add(pair.Key);
+			values.Add(pair.Value);
+		}
+	}
+
+	public void OnAfterDeserialize()
+	{
+		Clear();
+		for (int i = 0; i < keys.Count; i++)
+		{
+			this[keys[i]] = values[i];
+		}
+	}
+}
