@@ -30,7 +30,7 @@ namespace Steamworks
 		public static bool IsValid => SteamId != 0;
 
 		public static void SignIn(Friend user) => SteamId = user.Id;
-		public static void Later(Action callback) => callbacks.Enqueue(callback);
+		internal static void Later(Action callback) => callbacks.Enqueue(callback);
 
 		public static void RunCallbacks()
 		{
@@ -83,10 +83,7 @@ namespace Steamworks.ServerList { }
 
 namespace Steamworks.Data
 {
-	public struct Color
-	{
-		public byte r, g, b, a;
-	}
+	public struct Color { public byte r, g, b, a; }
 
 	public struct Image
 	{

@@ -21,14 +21,14 @@ namespace UnityEngine
 
 	public record struct Vector3(float x, float y, float z)
 	{
-		public static readonly Vector3 zero = new Vector3(0, 0, 0);
+		public static Vector3 zero => default;
 		public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
 		public static Vector3 operator *(Vector3 a, float f) => new Vector3(a.x * f, a.y * f, a.z * f);
 		public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0);
 		public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
 	}
 
-	public struct Quaternion { public static readonly Quaternion identity = new Quaternion(); }
+	public struct Quaternion { public static Quaternion identity => default; }
 
 	public record struct Color(float r, float g, float b, float a);
 
@@ -192,7 +192,7 @@ namespace UnityEngine
 	{
 		internal readonly List<Transform> children = new List<Transform>();
 		public Vector3 position;
-		public Transform parent { get; private set; }
+		Transform parent;
 
 		public void SetParent(Transform transform)
 		{

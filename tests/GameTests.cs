@@ -102,7 +102,6 @@ public class GameTests
 	{
 		net.LogLevel = LogLevel.Error;
 		SteamFriends.OnGameLobbyJoinRequested(new Lobby(bob, 1), bob.Id);
-		Program.Frames(2);
 		Assert.Equal("Error: [Steam] Could not join lobby! \n Code: Full\n", log.ToString());
 		Assert.Equal("buttons alpha 1, Netcode off", Program.State());
 
@@ -170,9 +169,11 @@ public class GameTests
 	{
 		Stats stats = new Stats();
 		stats.stats[Stat.Health] = 100;
+		stats.stats[Stat.MoveSpeed] = 3;
 		Assert.Equal(100, stats.GetStat(Stat.Health));
-		Assert.Equal(0, stats.GetStat(Stat.MoveSpeed));
-		Assert.StartsWith("Error: No stat value found for MoveSpeed", log.ToString());
+		Assert.Equal(3, stats.GetStat(Stat.MoveSpeed));
+		Assert.Equal(0, new Stats().GetStat(Stat.Health));
+		Assert.StartsWith("Error: No stat value found for Health", log.ToString());
 	}
 
 	[Fact]
