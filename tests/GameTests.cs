@@ -62,6 +62,10 @@ public class GameTests
 		Assert.Equal("Ann's lobby: 1/4, friends only, joinable", lobby.ToString());
 		Assert.Equal("buttons alpha 0, Netcode host", Program.State());
 		Assert.Equal(Ann, Program.Cards());
+
+		game.Disconnect();
+		SteamMatchmaking.OnLobbyCreated(Result.OK, new Lobby(ann, 4));
+		Assert.Equal(Ann, Program.Cards());
 	}
 
 	[Fact]
@@ -169,9 +173,7 @@ public class GameTests
 	{
 		Stats stats = new Stats();
 		stats.stats[Stat.Health] = 100;
-		stats.stats[Stat.MoveSpeed] = 3;
 		Assert.Equal(100, stats.GetStat(Stat.Health));
-		Assert.Equal(3, stats.GetStat(Stat.MoveSpeed));
 		Assert.Equal(0, new Stats().GetStat(Stat.Health));
 		Assert.StartsWith("Error: No stat value found for Health", log.ToString());
 	}

@@ -182,7 +182,7 @@ public class GameNetworkManager : MonoBehaviour
     [ServerRpc]
     private void SpawnPlayerRpc(ulong clientId)
     {
-        GameObject playerPrefab = Instantiate(Characters.playerObjects[clientId], Vector3.zero, Quaternion.identity);
+        GameObject playerPrefab = Instantiate(Characters.playerObjects[clientId % (ulong)Characters.playerObjects.Length], Vector3.zero, Quaternion.identity);
         playerPrefab.GetComponent<NetworkObject>().SpawnAsPlayerObject(clientId);
     }
 
@@ -203,9 +203,9 @@ public class GameNetworkManager : MonoBehaviour
         if (NetworkManager.Singleton.LogLevel == LogLevel.Developer)
             Debug.Log("[Steam] Lobby Created by " + _lobby.Owner.Name, this);
 
-        foreach (Friend _friend in CurrentLobby.Value.Members)
+        foreach (Friend _friend in _lobby.Members)
         {
-            PlayerNetworkData _data = AddPlayerData(_friend.Name, _friend.Id, CurrentLobby.Value.GetMemberData(_friend, "clientId"));
+            PlayerNetworkData _data = AddPlayerData(_friend.Name, _friend.Id, _lobby.GetMemberData(_friend, "clientId"));
         }
     }
 
@@ -297,7 +297,7 @@ public class GameNetworkManager : MonoBehaviour
             steamId = _steamId,
         };
 
-        _data.clientId = ulong.Parse(clientId);
+        ulong.TryParse(clientId, out _data.clientId);
         _data.RetrieveAvatar();
 
         int _playerCount = 0;
