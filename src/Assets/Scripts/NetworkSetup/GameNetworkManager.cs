@@ -158,7 +158,7 @@ public class GameNetworkManager : MonoBehaviour
 
         foreach (Friend _friend in CurrentLobby.Value.Members)
         {
-            PlayerNetworkData _data = AddPlayerData(_friend.Name, _friend.Id, CurrentLobby.Value.GetMemberData(_friend, "clientId"));
+            AddPlayerData(_friend.Name, _friend.Id, CurrentLobby.Value.GetMemberData(_friend, "clientId"));
         }
 
     }
@@ -205,7 +205,7 @@ public class GameNetworkManager : MonoBehaviour
 
         foreach (Friend _friend in _lobby.Members)
         {
-            PlayerNetworkData _data = AddPlayerData(_friend.Name, _friend.Id, _lobby.GetMemberData(_friend, "clientId"));
+            AddPlayerData(_friend.Name, _friend.Id, _lobby.GetMemberData(_friend, "clientId"));
         }
     }
 
