@@ -360,7 +360,7 @@ public class GameNetworkManager : MonoBehaviour
 
     public IEnumerator ConnectionTimeout(PlayerNetworkData data)
     {
-        for (float timeoutCounter = data.maxTimoutSeconds; timeoutCounter >= 0; timeoutCounter -= Time.deltaTime)
+        for (float timeoutCounter = data.maxTimeoutSeconds; timeoutCounter >= 0; timeoutCounter -= Time.deltaTime)
         {
             data.timeoutTimer = timeoutCounter;
             if (data.ConnectionStatus == PlayerNetworkData.PlayerConnectionStatus.Connected)

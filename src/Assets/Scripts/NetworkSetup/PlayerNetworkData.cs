@@ -22,7 +22,7 @@ public class PlayerNetworkData
 	public RawImage playerCardAvatar;
 
 	public PlayerConnectionStatus ConnectionStatus;
-	public readonly float maxTimoutSeconds = 15f;
+	public readonly float maxTimeoutSeconds = 15f;
 	public float timeoutTimer = 0f;
 
     public void SetPlayerConnectionStatus(PlayerConnectionStatus _connectionStatus)
