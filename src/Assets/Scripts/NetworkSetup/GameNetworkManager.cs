@@ -182,8 +182,8 @@ public class GameNetworkManager : MonoBehaviour
     [ServerRpc]
     private void SpawnPlayerRpc(ulong clientId)
     {
-        GameObject playerPrefab = Instantiate(Characters.playerObjects[clientId % (ulong)Characters.playerObjects.Length], Vector3.zero, Quaternion.identity);
-        playerPrefab.GetComponent<NetworkObject>().SpawnAsPlayerObject(clientId);
+        GameObject playerObject = Instantiate(Characters.playerObjects[clientId % (ulong)Characters.playerObjects.Length], Vector3.zero, Quaternion.identity);
+        playerObject.GetComponent<NetworkObject>().SpawnAsPlayerObject(clientId);
     }
 
     private void OnLobbyCreated(Result _result, Lobby _lobby)
