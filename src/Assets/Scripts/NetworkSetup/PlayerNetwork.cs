@@ -10,7 +10,7 @@ public class PlayerNetwork : NetworkBehaviour
         NetworkVariableWritePermission.Owner);
 
     [SerializeField] private float moveSpeed = 3.0f;
-    private Vector3 _moveDir = new Vector3(0f, 0f, 0f);
+    private Vector3 _moveDir = Vector3.zero;
 
     public override void OnNetworkSpawn()
     {
